@@ -77,6 +77,10 @@ namespace PEAKKILL
         public static readonly List<ClientRow> ClientRows = new List<ClientRow>();
         private static float _lastSync = 0f;
         private static float _lastTick = 0f;
+        /// <summary>
+        /// Time since the previous rule tick, which summit dwell adds up.
+        /// </summary>
+        private static float _tickDelta = 0f;
         private static Vector2 _playersScroll;
         private static Vector2 _aboutScroll;
         /// <summary>
@@ -327,6 +331,7 @@ namespace PEAKKILL
             if (!Active) return;
             // Rules run at about 10 Hz, while host tools and the sync throttle themselves.
             if (Time.time - _lastTick < 0.1f) return;
+            _tickDelta = Time.time - _lastTick;
             _lastTick = Time.time;
 
             if (Killers.Count == 0) { EndRound("杀手全部离开，逃生者获胜！"); return; }
@@ -369,6 +374,8 @@ namespace PEAKKILL
                 if (!KStates.TryGetValue(killer, out st)) { st = new KState(); KStates[killer] = st; }
                 TryGrantKnife(killer, st);
                 HandleKnife(killer, st);
+                // Too many recalls end the round here, which clears Killers mid-loop.
+                if (!Active) return;
             }
 
             TryMysteryPickups();
@@ -427,6 +434,8 @@ namespace PEAKKILL
 
         private static void HandleKnife(Character killer, KState ks)
         {
+            // No dagger is out while None or Returning; TryGrantKnife brings the next one.
+            if (ks.phase == KSPhase.None || ks.phase == KSPhase.Returning) return;
             Item item = ks.knife;
             // The tracked dagger was destroyed elsewhere, so state goes back to None and the next
             // grant waits at least 0.6 s.
@@ -765,7 +774,7 @@ namespace PEAKKILL
                 if (!SummitDwell.TryGetValue(s, out t)) t = 0f;
                 // Dwell resets to zero whenever the survivor leaves the radius, so time spent on
                 // the summit must be continuous.
-                if (Vector3.Distance(s.transform.position, SummitPos) <= SummitRadius) t += Time.deltaTime; else t = 0f;
+                if (Vector3.Distance(s.transform.position, SummitPos) <= SummitRadius) t += _tickDelta; else t = 0f;
                 SummitDwell[s] = t;
                 // The first survivor to finish wins. No later player is checked in that tick.
                 if (t >= SummitHoldTime)

@@ -347,6 +347,18 @@ public class RunNet : MonoBehaviour
 }
 
 /// <summary>
+/// Phases of one killer's dagger, kept in KState.phase. A new KState starts in None.
+/// </summary>
+public static class KSPhase
+{
+    public const int None = 0;      // no dagger: spawn one when grantNextAt passes
+    public const int Spawned = 1;   // lying in the world, being put in the killer's hands
+    public const int HeldByMe = 2;  // in the killer's hands (inactive)
+    public const int InFlight = 3;  // thrown, active again
+    public const int Returning = 4; // recalled, respawned after grantNextAt
+}
+
+/// <summary>
 /// Tracking data for one knife Item: its phase, retry counters and timestamps.
 /// </summary>
 public class KState
