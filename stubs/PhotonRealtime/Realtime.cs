@@ -4,14 +4,14 @@ namespace Photon.Realtime
 {
     public class Room
     {
-        public string Name;
-        public int PlayerCount;
+        public string Name { get; set; }
+        public int PlayerCount { get; set; }
         /// <summary>The host can change it; the stand-in has no server to refuse.</summary>
-        public int MaxPlayers;
+        public int MaxPlayers { get; set; }
     }
 
     public class Player
     {
-        public bool IsMasterClient;
+        public bool IsMasterClient { get; set; }
     }
 }

@@ -23,8 +23,8 @@ namespace Photon.Pun
 
     public static class PhotonNetwork
     {
-        public static Player LocalPlayer = new Player { IsMasterClient = true };
-        public static Room CurrentRoom;
+        public static Player LocalPlayer { get; } = new Player { IsMasterClient = true };
+        public static Room CurrentRoom { get; set; }
         /// <summary>Called with the view, the method and the arguments of each RPC that goes to the others.</summary>
         public static event Action<PhotonView, string, object[]> Sent;
 
@@ -32,7 +32,7 @@ namespace Photon.Pun
         public static bool InRoom => CurrentRoom != null;
 
         /// <summary>"0_Items/X" makes an object named "X(Clone)" at the position, with a PhotonView and an Item.</summary>
-        public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0)
+        public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
             GameObject go = new GameObject(prefabName.Substring(prefabName.LastIndexOf('/') + 1) + "(Clone)");
             go.transform.position = position;

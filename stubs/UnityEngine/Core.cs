@@ -11,6 +11,7 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
+        public string name { get; set; }
 
         // As in the engine, a destroyed object compares equal to null.
         public static bool operator ==(Object a, Object b)
@@ -46,7 +47,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
         private bool _active = true;
-        public string name;
         public Transform transform { get; } = new Transform();
 
         public GameObject(string name) { this.name = name; All.Add(this); }
@@ -72,7 +72,7 @@ namespace UnityEngine
     public class Transform
     {
         private Vector3 _forward = new Vector3(0f, 0f, 1f);
-        public Vector3 position;
+        public Vector3 position { get; set; }
         public Vector3 forward { get => _forward; set => _forward = value.normalized; }
         public Vector3 right => Vector3.Cross(Vector3.up, _forward).normalized;
         public Vector3 up => Vector3.Cross(_forward, right);
@@ -87,7 +87,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled = true;
+        public bool enabled { get; set; } = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -110,13 +110,13 @@ namespace UnityEngine
         }
     }
 
-    public enum CameraType { Game = 1, Preview = 4, Reflection = 8 }
+    public enum CameraType { Game = 1, Preview = 4, Reflection = 16 }
 
     public class Camera : Behaviour
     {
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
-        public CameraType cameraType = CameraType.Game;
+        public CameraType cameraType { get; set; } = CameraType.Game;
 
         public static Camera main => GameObject.All.Where(g => g.activeInHierarchy).Select(g => g.GetComponent<Camera>()).FirstOrDefault(c => c != null && c.enabled);
 
@@ -159,7 +159,7 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point;
+        public Vector3 point { get; set; }
     }
 
     public static class Physics
@@ -169,7 +169,7 @@ namespace UnityEngine
         {
             hitInfo = default;
             if (origin.y <= 0f || direction.y >= 0f) return false;
-            hitInfo.point = origin + direction * (-origin.y / direction.y);
+            hitInfo = new RaycastHit { point = origin + direction * (-origin.y / direction.y) };
             return true;
         }
     }

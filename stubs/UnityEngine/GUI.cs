@@ -13,8 +13,8 @@ namespace UnityEngine
         private static string _clickText;
         private static int _clickOccurrence;
 
-        public static bool enabled = true;
-        public static Color color = Color.white;
+        public static bool enabled { get; set; } = true;
+        public static Color color { get; set; } = Color.white;
         /// <summary>What the last complete pass drew: "window T", "label T", "button T" or "button (disabled) T".</summary>
         public static IReadOnlyList<string> LastPass { get; private set; } = new List<string>();
 
@@ -85,19 +85,19 @@ namespace UnityEngine
 
     public class GUIStyleState
     {
-        public Texture2D background;
-        public Color textColor;
+        public Texture2D background { get; set; }
+        public Color textColor { get; set; }
     }
 
     public class GUIStyle
     {
         public static GUIStyle none => new GUIStyle();
-        public GUIStyleState normal = new GUIStyleState();
-        public int fontSize;
-        public FontStyle fontStyle;
-        public TextAnchor alignment;
-        public bool wordWrap;
-        public RectOffset padding = new RectOffset(0, 0, 0, 0);
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool wordWrap { get; set; }
+        public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
     }
 
     public class Texture : Object { }
