@@ -65,7 +65,7 @@ public class CharacterRefs
 public class CharacterAfflictions : MonoBehaviour
 {
     public enum STATUSTYPE { Injury = 0, Cold = 2, Poison = 3, Drowsy = 6 }
-    public Character character;
+    internal Character character;
     public float[] currentStatuses = new float[15];
 
     /// <summary>The game's own effects; an invincible character takes no injury.</summary>

@@ -8,17 +8,17 @@ public class Item : MonoBehaviour
     public static List<Item> ALL_ACTIVE_ITEMS = new List<Item>();
     /// <summary>Who holds it; a held item's object is inactive.</summary>
     public Character holder;
-    public Vector3 velocity;
+    private Vector3 _velocity;
 
     private void Awake() { ALL_ACTIVE_ITEMS.Add(this); }
     private void OnDestroy() { ALL_ACTIVE_ITEMS.Remove(this); }
-    private void Update() { transform.position += velocity * Time.deltaTime; }
+    private void Update() { transform.position += _velocity * Time.deltaTime; }
 
     /// <summary>Puts the item into the interactor's hands.</summary>
     public void Interact(Character interactor)
     {
         holder = interactor;
-        velocity = Vector3.zero;
+        _velocity = Vector3.zero;
         gameObject.SetActive(false);
     }
 
@@ -27,7 +27,7 @@ public class Item : MonoBehaviour
     {
         transform.position = holder.transform.position + Vector3.up * 1.5f;
         holder = null;
-        this.velocity = velocity;
+        _velocity = velocity;
         gameObject.SetActive(true);
     }
 }
