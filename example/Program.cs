@@ -102,8 +102,8 @@ public static class Program
     /// <summary>"click TEXT" or "click TEXT N" for the N-th button of that text in the pass.</summary>
     private static void Click(string rest)
     {
-        int space = rest.LastIndexOf(' '), occurrence = 1;
-        if (space > 0 && int.TryParse(rest.Substring(space + 1), out occurrence)) rest = rest.Substring(0, space);
+        int space = rest.LastIndexOf(' ');
+        if (space > 0 && int.TryParse(rest.Substring(space + 1), out int occurrence)) rest = rest.Substring(0, space);
         else occurrence = 1;
         int shown = GUI.LastPass.Count(e => e == "button " + rest || e == "button (disabled) " + rest);
         if (shown < occurrence) throw new Exception("no such button on the screen");
