@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using PEAKKILL;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -24,12 +23,14 @@ public static class Program
         // As the network: what goes to the other players is printed as a line that can be pasted back.
         PhotonNetwork.Sent += (view, method, parameters) =>
             Console.WriteLine($"rpc {(PhotonNetwork.IsMasterClient ? "master" : "player")} {view.gameObject.name} {method} {JsonSerializer.Serialize(parameters, Json)}");
-        // As the loader: the plugin on an object of its own; its Awake runs at once.
-        new GameObject("BepInEx_Manager").AddComponent<RunPlugin>();
         // As the game: the main camera, kept at the local character.
         _camera = new GameObject("MainCamera");
         _camera.AddComponent<Camera>();
         _camera.AddComponent<MainCameraMovement>();
+        // As the loader: once the game has run for 2 s, the plugin's assembly is loaded and the
+        // plugin put on an object of its own; its Awake runs at once.
+        Wait(2f);
+        new GameObject("BepInEx_Manager").AddComponent(Type.GetType("PEAKKILL.RunPlugin, Kill", true));
         string line;
         for (int n = 1; (line = script.ReadLine()) != null; n++)
         {

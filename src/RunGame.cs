@@ -1107,7 +1107,7 @@ namespace PEAKKILL
                 if (arr[i] < 0.05f) continue;
                 if (shown >= 3) { info += " …"; break; }
                 if (shown > 0) info += " · ";
-                info += StatusNames[i] + " " + Mathf.RoundToInt(arr[i]);
+                info += StatusNames[i] + " " + Mathf.RoundToInt(arr[i] * 100f) + "%";
                 shown++;
             }
             return shown == 0 ? "状态正常" : info;

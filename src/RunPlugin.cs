@@ -243,6 +243,8 @@ public class RunPlugin : BaseUnityPlugin
             OwnComp = go.AddComponent<RunDriverComp>();
             OwnComp.SpawnedFrom = "own";
             Comp = OwnComp;
+            // A new GO first ticks on the next frame; stamping now keeps the camera from taking over.
+            LastTick = Time.realtimeSinceStartup;
             Log("[Probe] own driver GO created (DontDestroyOnLoad)");
         }
 

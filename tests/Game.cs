@@ -31,7 +31,7 @@ internal static class Game
         click 指定为杀手 2
         click 主页
         click 开始回合（已指定杀手）
-        wait 30.5
+        wait 31
 
         """;
 

@@ -15,6 +15,8 @@ public class JobTests
         Assert.Contains("label 游戏开始！", Game.Screen(o, 0));
         Assert.Contains("RunDriverComp attached to camera GO: MainCamera (own driver stalled)", o);
         Assert.Contains("F9 pressed, showGui -> False", o);
+        // One driver at a time, also when the plugin loads after the game has run: each F9 flips the panel once.
+        Assert.Single(Regex.Matches(o, "showGui -> True"));
         Assert.Contains("label 保护期 ", Game.Screen(o));
     }
 
@@ -107,11 +109,11 @@ public class JobTests
     [Fact]
     public void PlayersPage_ShowsStaminaStatusesAndTagsAndDesignatesTheNextKiller()
     {
-        string o = Game.Run(Game.Host + "stamina Bob 0.45\nstatus Bob 2 1.2\nclick 玩家\nwait 0.1\nscreen\nclick 指定为杀手 2\nwait 0.1\nscreen\nclick 取消指定\nwait 0.1\nscreen\n");
+        string o = Game.Run(Game.Host + "stamina Bob 0.45\nstatus Bob 2 0.5\nclick 玩家\nwait 0.1\nscreen\nclick 指定为杀手 2\nwait 0.1\nscreen\nclick 取消指定\nwait 0.1\nscreen\n");
         string s = Game.Screen(o, 0);
         Assert.Contains("label ● Host\nlabel 逃生者\nlabel 体力\nlabel 100%\nlabel 状态正常\nbutton 指定为杀手\n", s);
-        Assert.Contains("label 　Bob\nlabel 逃生者\nlabel 体力\nlabel 45%\nlabel 寒冷 1\nbutton 指定为杀手\n", s);
-        Assert.Contains("label 45%\nlabel 寒冷 1\nbutton 取消指定\n", Game.Screen(o, 1));
+        Assert.Contains("label 　Bob\nlabel 逃生者\nlabel 体力\nlabel 45%\nlabel 寒冷 50%\nbutton 指定为杀手\n", s);
+        Assert.Contains("label 45%\nlabel 寒冷 50%\nbutton 取消指定\n", Game.Screen(o, 1));
         Assert.DoesNotContain("取消指定", Game.Screen(o));
     }
 
@@ -213,7 +215,7 @@ public class JobTests
         Assert.Contains("label 杀手\nlabel Bob\n", Game.Screen(o, 0));
         string players = Game.Screen(o);
         Assert.Contains("label 　Bob\nlabel 杀手\nlabel 体力\nlabel 100%\n", players);
-        Assert.Contains("label ● Cara\nlabel 逃生者\nlabel 体力\nlabel 40%\nlabel 寒冷 1\n", players);
+        Assert.Contains("label ● Cara\nlabel 逃生者\nlabel 体力\nlabel 40%\nlabel 寒冷 100%\n", players);
         Assert.DoesNotContain("button 指定为杀手", players);
     }
 }

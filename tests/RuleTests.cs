@@ -159,7 +159,7 @@ public class RuleTests
     public void StatusLine_ShowsAtMostThreeStatusesThenAnEllipsis()
     {
         string o = Game.Run(Game.Host + "status Bob 1 0.04\nstatus Bob 2 1\nstatus Bob 3 1\nstatus Bob 4 1\nstatus Bob 5 1\nclick 玩家\nwait 0.1\nscreen\n");
-        Assert.Contains("label 　Bob\nlabel 逃生者\nlabel 体力\nlabel 100%\nlabel 寒冷 1 · 中毒 1 · 螃蟹 1 …\n", Game.Screen(o));
+        Assert.Contains("label 　Bob\nlabel 逃生者\nlabel 体力\nlabel 100%\nlabel 寒冷 100% · 中毒 100% · 螃蟹 100% …\n", Game.Screen(o));
     }
 
     [Fact]

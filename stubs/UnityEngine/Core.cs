@@ -183,6 +183,7 @@ namespace UnityEngine
 
     public enum RuntimeInitializeLoadType { AfterSceneLoad = 0 }
 
+    /// <summary>The engine runs these only in the game's own assemblies; a plugin loaded later is not searched.</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
@@ -196,7 +197,6 @@ namespace UnityEngine
 
         public static void RunFrame()
         {
-            if (Time.frameCount == 0) RunInitializeOnLoadMethods();
             Time.frameCount++;
             Time.deltaTime = Step;
             Time.time += Step;
@@ -217,18 +217,5 @@ namespace UnityEngine
 
         private static MonoBehaviour[] Live() => GameObject.All.ToArray().SelectMany(g => g.components.OfType<MonoBehaviour>()).ToArray();
         private static bool Alive(Behaviour b) => b != null && b.enabled && b.gameObject.activeInHierarchy;
-
-        private static void RunInitializeOnLoadMethods()
-        {
-            foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                if (!asm.GetReferencedAssemblies().Any(a => a.Name == "UnityEngine")) continue;
-                Type[] types;
-                try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                foreach (Type t in types)
-                    foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false)) m.Invoke(null, null);
-            }
-        }
     }
 }
