@@ -852,9 +852,9 @@ namespace PEAKKILL
 
 #region ==================== 控件 ====================
 
-        private static void TabButton(int index, string label)
+        private static void TabButton(int page, string label)
         {
-            if (GUILayout.Button(label, Tab == index ? UI.TabOn : UI.TabOff, GUILayout.Height(30f))) Tab = index;
+            if (GUILayout.Button(label, Tab == page ? UI.TabOn : UI.TabOff, GUILayout.Height(30f))) Tab = page;
         }
 #endregion
 
