@@ -750,9 +750,9 @@ namespace PEAKKILL
         private static void Curse(Character target)
         {
             if (target == null || target.data == null) return;
-            // Fifteen entries to match the affliction status count, the same length as
-            // StatusNames. Only the three set entries are non-zero.
-            float[] statuses = new float[15];
+            // One entry per affliction status, the same length as StatusNames. Only the three set
+            // entries are non-zero.
+            float[] statuses = new float[StatusNames.Length];
             statuses[(int)CharacterAfflictions.STATUSTYPE.Drowsy] = 0.8f;
             statuses[(int)CharacterAfflictions.STATUSTYPE.Cold] = 0.7f;
             statuses[(int)CharacterAfflictions.STATUSTYPE.Poison] = 0.5f;

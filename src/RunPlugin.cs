@@ -366,7 +366,7 @@ public static class KSPhase
 public class KState
 {
     public Item knife = null;
-    public int phase = 0;          // 0 等持有 1 倒计时 2 播报
+    public int phase = KSPhase.None; // KSPhase 之一
     public float grantNextAt = 0f; // 补发时戳
     public int grantTries = 0;
     public float flightStart = 0f; // 抛出计时
