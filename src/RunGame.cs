@@ -680,7 +680,6 @@ namespace PEAKKILL
             foreach (GameObject d in _drops)
             {
                 if (d == null) { removed.Add(d); continue; }
-                bool triggered = false;
                 for (int i = 0; i < survivors.Count; i++)
                 {
                     Character s = survivors[i];
@@ -692,11 +691,9 @@ namespace PEAKKILL
                         PhotonNetwork.Destroy(d);
                         removed.Add(d);
                         MysteryTrigger(s);
-                        triggered = true;
                         break;
                     }
                 }
-                if (triggered) continue;
             }
             foreach (GameObject r in removed) _drops.Remove(r);
         }
@@ -893,7 +890,7 @@ namespace PEAKKILL
                 GUILayout.Space(10f);
                 // The fill fraction of protection left. 12 s of 30 gives 0.4. Max(1) avoids
                 // dividing by zero.
-                float p = Mathf.Clamp01((ProtectUntil - Time.time) / Mathf.Max(1f, (float)ProtectSeconds));
+                float p = Mathf.Clamp01((ProtectUntil - Time.time) / Mathf.Max(1f, ProtectSeconds));
                 Rect t = GUILayoutUtility.GetRect(1f, 3f, GUILayout.ExpandWidth(true));
                 GUI.DrawTexture(t, UI.TrackTex);
                 if (p > 0f) GUI.DrawTexture(new Rect(t.x, t.y, t.width * p, t.height), UI.AccentTex);
