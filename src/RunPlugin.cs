@@ -46,7 +46,7 @@ public class RunPlugin : BaseUnityPlugin
         try
         {
             _harmony = new Harmony("prilavel.peak.kill.driver");
-            // [Probe Harmony] 相机 LateUpdate 后缀一次，稳妥起点
+            // 相机 LateUpdate 后缀一次，稳妥起点
             var camTick = AccessTools.Method(typeof(MainCameraMovement), "LateUpdate");
             _harmony.Patch(camTick, postfix: new HarmonyMethod(typeof(RunDriver), nameof(RunDriver.HookCameraTick)));
             Log("[Probe] LateUpdate harmony patch registered");
